@@ -1,6 +1,8 @@
 using Zipport.Engine;
 using Zipport.Services;
 using static Zipport.Services.Theme;
+using Fmt = Zipport.Services.Formatter;
+using L = Zipport.Services.Localizer;
 
 namespace Zipport.Pages;
 
@@ -22,7 +24,7 @@ public sealed class CreateView : ContentView
     {
         _host = host;
         _showResult = showResult;
-        BackgroundColor = Theme.Bg;
+        BackgroundColor = Theme.Background;
         // A saved format that can't be created falls back to Zip.
         _kind = Formats.CanCreate(AppSettings.CreateKind) ? AppSettings.CreateKind : ArchiveKind.Zip;
         // The stored level is limited to 0..3, matching the four level chips.
@@ -334,7 +336,7 @@ public sealed class CreateView : ContentView
             SplitBytes = SplitSizes[Math.Clamp(_split, 0, SplitSizes.Length - 1)],
         };
         var skipJunk = AppSettings.SkipJunk;
-        (bool Ok, BuildResult? Res) r;
+        (bool Cancelled, BuildResult? Res) r;
         try
         {
             r = await _host.RunAsync(L.T("CREATING"), (p, ct) =>
@@ -345,9 +347,9 @@ public sealed class CreateView : ContentView
                     .ToList();
                 return Builder.Create(files, outPath, opts, p, ct);
             });
-            // A run that reports failure or returns no result ends here without showing the result
+            // A cancelled run, or one that returns no result, ends here without showing the result
             // screen.
-            if (!r.Ok || r.Res is null) return;
+            if (r.Cancelled || r.Res is null) return;
             var res = r.Res;
 
             ReviewPrompt.OnGoodRun();
