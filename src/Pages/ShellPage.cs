@@ -224,7 +224,7 @@ public sealed class ShellPage : ContentPage, IHost
 
     private static Row ToRow(ArchiveItem item, List<ArchiveItem> all)
     {
-        var folder = item.IsFolder ? new FolderNode(item.Path, all.Count(i => i.Path.StartsWith(item.Path.TrimEnd('/') + "/", StringComparison.Ordinal))) : null;
+        var folder = item.IsFolder ? new FolderNode(item.Path, all.Count(i => i != item && i.Path.StartsWith(item.Path.TrimEnd('/') + "/", StringComparison.Ordinal))) : null;
         var extension = Path.GetExtension(item.Name);
         return new Row
         {

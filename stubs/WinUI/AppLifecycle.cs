@@ -107,6 +107,6 @@ namespace Windows.Storage
         public static ApplicationData Current { get; } = new();
 
         public StorageFolder LocalCacheFolder { get; } = new(Directory.CreateDirectory(
-            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zipport")).FullName);
+            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Zipport")).FullName);
     }
 }
