@@ -76,12 +76,15 @@ public sealed class ShellTests(AppFixture app) : IClassFixture<AppFixture>
         await app.Fresh();
         var outDir = app.NewFolder();
         await app.Do("click Create_AddFiles", $"{File("a.txt", "alpha")} {File("b.txt", new string('b', 4000))}",
-            "click Create_ChangeFolder", outDir, "click Create_Go", "wait Archive created");
+            "click Create_ChangeFolder", outDir, "click Create_Level_0", "click Create_Go", "wait Archive created");
 
         Assert.Contains("holds 2 files", app.Screen.Render());
         var zip = Assert.Single(Directory.GetFiles(outDir));
         using (var read = System.IO.Compression.ZipFile.OpenRead(zip))
+        {
             Assert.Equal(["a.txt", "b.txt"], read.Entries.Select(e => e.FullName).Order());
+            Assert.All(read.Entries, e => Assert.Equal(e.Length, e.CompressedLength));
+        }
 
         System.IO.File.WriteAllText(zip, "kept");
         await app.Do("click Result_Close", "click Create_Go", "wait Replace it?", "click Dialog_Cancel");
@@ -90,6 +93,17 @@ public sealed class ShellTests(AppFixture app) : IClassFixture<AppFixture>
         Assert.NotEqual("kept", System.IO.File.ReadAllText(zip));
         await app.Do("click Result_Action");
         Assert.Contains($"with {Path.GetFileName(zip)} selected", app.Output.ToString());
+    }
+
+    [Fact]
+    public async Task AVanishedSourceShowsTheFailureScreen()
+    {
+        await app.Fresh();
+        var gone = File("gone.txt", "soon gone");
+        await app.Do("click Create_AddFiles", gone, "click Create_ChangeFolder", app.NewFolder());
+        System.IO.File.Delete(gone);
+        await app.Do("click Create_Go", "wait The archive could not be created");
+        Assert.DoesNotContain("#Result_Action", app.Screen.Render());
     }
 
     [Fact]
