@@ -43,7 +43,11 @@ public sealed partial class TextScreen(TextWriter output) : IPlatformBridge
         {
             var next = lines.Reader.WaitToReadAsync().AsTask();
             PrintIfChanged();
-            while (!next.IsCompleted) await Task.WhenAny(next, Task.Delay(200)).ContinueWith(_ => PrintIfChanged(), TaskScheduler.FromCurrentSynchronizationContext());
+            while (!next.IsCompleted)
+            {
+                await Task.WhenAny(next, Task.Delay(200));
+                PrintIfChanged();
+            }
             if (!await next || !lines.Reader.TryRead(out var command)) return;
             output.WriteLine("> " + command);
             if (!await Handle(command)) return;
