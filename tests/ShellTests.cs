@@ -6,7 +6,7 @@ using Zipport.Services;
 namespace Zipport.Tests;
 
 /// <summary>The program as the launch joins it: the UI loop, the stand-in's platform parts, the app and its window.</summary>
-public sealed class AppFixture
+public sealed class AppFixture : IDisposable
 {
     public readonly string Dir = Directory.CreateTempSubdirectory("zipport-shell").FullName;
     public readonly TextScreen Screen;
@@ -58,7 +58,9 @@ public sealed class AppFixture
     /// <summary>Back to an empty Create page, whatever an earlier test left open.</summary>
     public Task Fresh() => Do("click Dialog_Close", "click Result_Close", "click Archive_Back", "click Create_Clear");
 
-    public string NewFolder() => Directory.CreateTempSubdirectory("zipport-out").FullName;
+    public string NewFolder() => Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(Dir, recursive: true);
 }
 
 public sealed class ShellTests(AppFixture app) : IClassFixture<AppFixture>
