@@ -32,9 +32,9 @@ public sealed class ShellPage : ContentPage, IHost
     /// <summary>Archives the engine reads are opened; every other file goes to the Create list.</summary>
     private void Route(IReadOnlyList<string> files)
     {
-        var others = files.Where(f => !ArchiveReader.CanRead(f)).ToList();
-        if (others.Count > 0) CreateFrom(others);
-        if (files.FirstOrDefault(ArchiveReader.CanRead) is { } archive) _ = OpenArchiveAsync(archive);
+        var archives = files.ToLookup(ArchiveReader.CanRead);
+        if (archives[false].Any()) CreateFrom(archives[false].ToList());
+        if (archives[true].FirstOrDefault() is { } archive) _ = OpenArchiveAsync(archive);
     }
 
     /// <summary>Create is the only page this build has, so every section shows it.</summary>
