@@ -82,6 +82,7 @@ public sealed class ShellTests(AppFixture app) : IClassFixture<AppFixture>
 
         Assert.Contains("holds 2 files", app.Screen.Render());
         var zip = Assert.Single(Directory.GetFiles(outDir));
+        Assert.Equal(Path.GetFileName(app.Dir) + ".zip", Path.GetFileName(zip));
         using (var read = System.IO.Compression.ZipFile.OpenRead(zip))
         {
             Assert.Equal(["a.txt", "b.txt"], read.Entries.Select(e => e.FullName).Order());
@@ -95,6 +96,16 @@ public sealed class ShellTests(AppFixture app) : IClassFixture<AppFixture>
         Assert.NotEqual("kept", System.IO.File.ReadAllText(zip));
         await app.Do("click Result_Action");
         Assert.Contains($"with {Path.GetFileName(zip)} selected", app.Output.ToString());
+    }
+
+    [Fact]
+    public async Task GZipFallsBackToZipWhenTheListBecomesAFolder()
+    {
+        await app.Fresh();
+        await app.Do("click Create_AddFiles", File("e.txt", "e"), "click Create_Format_3", "click Create_Remove",
+            "click Create_AddFolder", app.NewFolder());
+        Assert.Contains("ZIP opens everywhere", app.Screen.Render());
+        Assert.Contains(".zip>", app.Screen.Render());
     }
 
     [Fact]

@@ -45,9 +45,9 @@ public sealed class CreateView : ContentView
         foreach (var p in paths)
             if ((File.Exists(p) || Directory.Exists(p)) && !_sources.Contains(p, StringComparer.OrdinalIgnoreCase))
                 _sources.Add(p);
-        // .gz wraps exactly one item, so once the list holds zero or several entries the format
-        // falls back to Zip.
-        if (_sources.Count != 1 && _kind == ArchiveKind.GZip) _kind = ArchiveKind.Zip; // .gz holds exactly one file
+        // .gz wraps exactly one file, so once the list is anything but a single file (zero or
+        // several entries, or one folder) the format falls back to Zip.
+        if (!(_sources.Count == 1 && File.Exists(_sources[0])) && _kind == ArchiveKind.GZip) _kind = ArchiveKind.Zip; // .gz holds exactly one file
         Build();
     }
 
@@ -169,15 +169,15 @@ public sealed class CreateView : ContentView
         main.Add(Ui.SectionTitle(L.T("ARCHIVE_NAME")));
         // Keeps the user's typed stem across rebuilds and reapplies the current format's
         // extension. With "photos.zip" typed and 7z chosen, the box shows "photos" plus the 7z
-        // extension.
+        // extension. Until a name is typed the box shows the name suggested from the sources.
         var stem = _nameTouched.Length > 0 ? StemOf(_nameTouched) : StemOf(SuggestedName);
-        _nameTouched = stem + Formats.NewExtension(_kind);
+        if (_nameTouched.Length > 0) _nameTouched = stem + Formats.NewExtension(_kind);
         var nameEntry = new Entry
         {
             FontSize = 15,
             TextColor = Theme.Text,
             BackgroundColor = Theme.Surface2,
-            Text = _nameTouched,
+            Text = stem + Formats.NewExtension(_kind),
         }.Id("Create_Name");
         SemanticProperties.SetDescription(nameEntry, L.T("ARCHIVE_NAME"));
         nameEntry.TextChanged += (_, e) => _nameTouched = e.NewTextValue ?? "";
@@ -194,7 +194,7 @@ public sealed class CreateView : ContentView
                 // and only the new one is appended.
                 var oldStem = StemOf(_nameTouched);
                 _kind = kinds[i];
-                _nameTouched = oldStem + Formats.NewExtension(_kind);
+                if (_nameTouched.Length > 0) _nameTouched = oldStem + Formats.NewExtension(_kind);
                 AppSettings.CreateKind = _kind;
                 Build();
             });

@@ -49,16 +49,17 @@ public partial class App : MauiWinUIApplication
             {
                 AppActivationArguments args = AppInstance.GetCurrent().GetActivatedEventArgs();
                 ManualResetEventSlim done = new(false);
+                var sent = false;
                 // The redirect runs on a pool thread and the constructor blocks on the event, so
                 // an awaited continuation never needs the thread being held here.
                 _ = Task.Run(async () =>
                 {
-                    try { await main.RedirectActivationToAsync(args); } catch { }
+                    try { await main.RedirectActivationToAsync(args); sent = true; } catch { }
                     finally { done.Set(); }
                 });
-                // Waits at most five seconds for the redirect; a timeout returns false, so this
-                // launch carries on as a second instance rather than exiting.
-                return done.Wait(TimeSpan.FromSeconds(5));
+                // Waits at most five seconds for the redirect; a timeout or a failed redirect returns
+                // false, so this launch carries on as a second instance rather than exiting.
+                return done.Wait(TimeSpan.FromSeconds(5)) && sent;
             }
             else
             {
