@@ -109,9 +109,9 @@ public sealed class CreateView : ContentView
         _stack.Add(Ui.Text(L.T("CREATE_SUB"), 15, TextDim));
 
         // ── What goes in ──
-        var add = Ui.Secondary("Create_AddFiles", L.T("ADD_FILES"), "\uE710", 38);
+        var add = Ui.Secondary("Create_AddFiles", L.T("ADD_FILES"), Glyphs.Add, 38);
         add.Clicked += async (_, _) => Add(await PlatformBridge.Current.PickFilesAsync(true));
-        var addDir = Ui.Secondary("Create_AddFolder", L.T("ADD_FOLDER"), "\uE8B7", 38);
+        var addDir = Ui.Secondary("Create_AddFolder", L.T("ADD_FOLDER"), Glyphs.Folder, 38);
         addDir.Clicked += async (_, _) => { var d = await PlatformBridge.Current.PickFolderAsync(); if (!string.IsNullOrEmpty(d)) Add(new[] { d }); };
         var addRow = new FlexLayout { Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap };
         add.Margin = new(0, 0, 8, 8);
@@ -142,7 +142,7 @@ public sealed class CreateView : ContentView
                 ColumnSpacing = 8,
                 Padding = new(8, 4),
             };
-            grid.Add(Ui.Glyph(isDir ? "\uE8B7" : "\uE8A5", 16, isDir ? Theme.FolderColor : Theme.TextDim), 0, 0);
+            grid.Add(Ui.Glyph(isDir ? Glyphs.Folder : Glyphs.Document, 16, isDir ? Theme.FolderColor : Theme.TextDim), 0, 0);
             var txt = new VerticalStackLayout();
             // Trimming the trailing separator lets a folder path ending in a separator still yield
             // its own name.
@@ -156,7 +156,7 @@ public sealed class CreateView : ContentView
             subLbl.MaxLines = 1;
             txt.Add(subLbl);
             grid.Add(txt, 1, 0);
-            var remove = Ui.Icon("Create_Remove", "\uE711", L.T("REMOVE"), 28, 11, false);
+            var remove = Ui.Icon("Create_Remove", Glyphs.Close, L.T("REMOVE"), 28, 11, false);
             var src = s;
             remove.Clicked += (_, _) => { _sources.Remove(src); Build(); };
             grid.Add(remove, 2, 0);
@@ -267,7 +267,7 @@ public sealed class CreateView : ContentView
         folderLbl.Id("Create_Folder");
         folderLbl.LineBreakMode = LineBreakMode.MiddleTruncation;
         dest.Add(folderLbl);
-        var change = Ui.Subtle("Create_ChangeFolder", L.T("CHANGE_FOLDER"), "\uE8B7", 34);
+        var change = Ui.Subtle("Create_ChangeFolder", L.T("CHANGE_FOLDER"), Glyphs.Folder, 34);
         change.HorizontalOptions = LayoutOptions.Start;
         change.Clicked += async (_, _) => { var d = await PlatformBridge.Current.PickFolderAsync(); if (!string.IsNullOrEmpty(d)) { _folder = d; Build(); } };
         dest.Add(change);
@@ -276,7 +276,7 @@ public sealed class CreateView : ContentView
         dest.Add(skipRow);
         _stack.Add(Ui.Card(dest, 18, null, 14));
 
-        var go = Ui.Primary("Create_Go", L.T("CREATE_GO"), "\uE898", 46);
+        var go = Ui.Primary("Create_Go", L.T("CREATE_GO"), Glyphs.Upload, 46);
         go.HorizontalOptions = LayoutOptions.Start;
         go.IsEnabled = _sources.Count > 0;
         // The folder is fixed when the page is built. CreateAsync asks for a new one if it is

@@ -52,7 +52,7 @@ public sealed class Row : INotifyPropertyChanged
     }
 
     public Color Background => _selected ? Theme.Selection : Colors.Transparent;
-    public string CheckGlyph => _selected ? "\uE73A" : "\uE739";
+    public string CheckGlyph => _selected ? Glyphs.CheckboxOn : Glyphs.Checkbox;
 
     public Color CheckColor => _selected ? Theme.Accent : Theme.TextFaint;
 
