@@ -171,13 +171,14 @@ public sealed class CreateView : ContentView
         // extension. With "photos.zip" typed and 7z chosen, the box shows "photos" plus the 7z
         // extension. Until a name is typed the box shows the name suggested from the sources.
         var stem = _nameTouched.Length > 0 ? StemOf(_nameTouched) : StemOf(SuggestedName);
-        if (_nameTouched.Length > 0) _nameTouched = stem + Formats.NewExtension(_kind);
+        var shownName = stem + Formats.NewExtension(_kind);
+        if (_nameTouched.Length > 0) _nameTouched = shownName;
         var nameEntry = new Entry
         {
             FontSize = 15,
             TextColor = Theme.Text,
             BackgroundColor = Theme.Surface2,
-            Text = stem + Formats.NewExtension(_kind),
+            Text = shownName,
         }.Id("Create_Name");
         SemanticProperties.SetDescription(nameEntry, L.T("ARCHIVE_NAME"));
         nameEntry.TextChanged += (_, e) => _nameTouched = e.NewTextValue ?? "";
